@@ -88,6 +88,13 @@ static partial class DesktopWallpaper
 
     private static IDesktopWallpaper Create() => (IDesktopWallpaper)new DesktopWallpaperClass();
 
+    /// <summary>The shell's desktop wallpaper COM class, which implements IDesktopWallpaper.</summary>
+    [ComImport]
+    [Guid("C2CF3110-460E-4fc1-B9D0-8A1C0C9CC4BD")]
+    private class DesktopWallpaperClass
+    {
+    }
+
     /// <summary>
     /// The methods are declared in the interface's vtable order. COM calls them by position, so the
     /// unused ones must stay, and in this order.

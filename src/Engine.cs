@@ -36,7 +36,7 @@ namespace CyteTec.WallChanger
         /// <summary>
         /// Set by CheckUpdate when the Gallery offers a version above this one, and null otherwise.
         /// </summary>
-        public (Version version, Uri url)? Update { get; private set; }
+        public (Version Version, Uri Url)? Update { get; private set; }
 
         public event Action? Changed;
         public event Action? UpdateFound;
@@ -219,7 +219,7 @@ namespace CyteTec.WallChanger
         {
             if (Update is { } u)
             {
-                State.NotifiedVersion = u.version.ToString();
+                State.NotifiedVersion = u.Version.ToString();
                 Store.Save(State);
             }
         }
@@ -387,7 +387,7 @@ namespace CyteTec.WallChanger
             }
             // UpdateFound fires only for a version not yet dismissed. Changed fires either way,
             // except when the fetch threw.
-            if (Update is { } u && State.NotifiedVersion != u.version.ToString())
+            if (Update is { } u && State.NotifiedVersion != u.Version.ToString())
             {
                 UpdateFound?.Invoke();
             }

@@ -81,7 +81,7 @@ namespace CyteTec.WallChanger
             using (var resp = await http.GetAsync(Absolute(w.File), HttpCompletionOption.ResponseHeadersRead))
             {
                 resp.EnsureSuccessStatusCode();
-                await using (var file = File.Create(part))
+                using (var file = File.Create(part))
                 {
                     await resp.Content.CopyToAsync(file);
                 }

@@ -8,6 +8,10 @@ namespace CyteTec.WallChanger;
 
 public static partial class Picker
 {
+    // Carrying any of the chosen tags; with none chosen, every wallpaper does.
+    public static bool Qualifies(Wallpaper w, IReadOnlyCollection<string> tags) =>
+        tags.Count == 0 || w.Tags.Any(tags.Contains);
+
     // Same shape and carrying the chosen tags. When a time of day is wanted,
     // only those taken in that light — unless there are none, then the whole
     // pool rather than nothing.

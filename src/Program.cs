@@ -1,56 +1,36 @@
 /*
- * Starts a single copy of the app. A later launch signals the running copy and quits; the first
- * launch shows setup and changes the wallpaper. The loop then runs one turn of the host and one
- * Tick of the engine until the host says to stop.
+ * Runs one tray instance per session. The named mutex decides which launch runs, and any later
+ * launch sets a named event and exits. The --login flag is passed on to TrayApp.
  */
-using CyteTec.WallChanger;
+namespace CyteTec.WallChanger;
 
-namespace CyteTec.WallChanger
+static class Program
 {
-    static class Program
+    [STAThread]
+    static void Main(string[] args)
     {
-        [STAThread]
-        static async Task Main(string[] args)
+        const string name = @"Local\TheWallChanger";
+        // The using keeps the mutex held until Run returns, so the name stays taken while the tray
+        // runs.
+        using var mutex = new Mutex(true, name, out var first);
+        if (!first)
         {
-            var login = args.Contains("--login", StringComparer.OrdinalIgnoreCase);
-            var firstRun = !Store.HasSettings;
-
-            // With no saved settings this is the first run, so it skips signalling and goes
-            // straight to taking the instance.
-            if (!firstRun && Instance.SignalExisting())
-            {
-                return; // already running: it shows itself when asked
-            }
-            if (!Instance.TryAcquire())
-            {
-                return;
-            }
-
-            ApplicationConfiguration.Initialize();
-
-            var engine = new Engine();
-            using var host = new Host(engine, () => Settings.ShowMainForm(engine));
-
-            if (firstRun)
-            {
-                Settings.ShowFirstRun(engine);
-                await engine.FirstRun();
-            }
-            else
-            {
-                await engine.Started(login);
-            }
-
-            while (host.RunOnce())
-            {
-                try
-                {
-                    await engine.Tick();
-                }
-                catch
-                {
-                }
-            }
+            // A second launch signals the running copy instead of stacking icons.
+            if (EventWaitHandle.TryOpenExisting(name + ".Show", out var show)) show.Set();
+            return;
         }
+        using var showRequested = new EventWaitHandle(false, EventResetMode.AutoReset, name + ".Show");
+        ApplicationConfiguration.Initialize();
+        System.Windows.Forms.Application.Run(new TrayApp(args.Contains("--login"), showRequested));
+    }
+}
+
+// What the SDK generates for .NET 6 and later, which it leaves out for net48.
+static class ApplicationConfiguration
+{
+    public static void Initialize()
+    {
+        System.Windows.Forms.Application.EnableVisualStyles();
+        System.Windows.Forms.Application.SetCompatibleTextRenderingDefault(false);
     }
 }

@@ -241,6 +241,10 @@ sealed class SettingsForm : Form
         };
     }
 
+    // Mono's Windows Forms has no Control.LogicalToDeviceUnits. With AutoScaleMode.Dpi the current
+    // dimensions are the screen's DPI, so this scales alike on Windows.
+    new int LogicalToDeviceUnits(int value) => (int)Math.Round(value * CurrentAutoScaleDimensions.Width / 96f);
+
     // AutoSizeMode.GrowAndShrink keeps the panel wide as its longest child instead of
     // following the Form down when it resizes, so the scrollbar never reaches the content.
     void Reflow()
@@ -297,7 +301,7 @@ sealed class SettingsForm : Form
         // Starting from a copy keeps any settings this window does not show.
         var s = engine.Settings.Copy();
         s.Mode = latest.Checked ? Mode.Latest : Mode.Random;
-        s.Schedule = daily.Checked ? ScheduleKind.DailyAt : loginOnly.Checked ? ScheduleKind.LoginOnly : ScheduleKind.EveryHours;
+        s.Schedule = daily.Checked ? ScheduleKind.DailyAt : loginOnly.Checked ? ScheduleKind.LoginOnly : ScheduleKind.Every;
         // Unreadable hours keep the old value. Clash blocks Save only when Every is chosen in
         // Random mode, so this fallback covers the other cases.
         s.EveryHours = Schedule.ParseEveryHours(hours.Text) ?? s.EveryHours;

@@ -14,6 +14,10 @@ public sealed record Wallpaper(
     public string SortKey => $"{Date} {Time} {Key}";
 }
 
+// The manifest's schema is missing or not the one this build reads.
+public sealed class SchemaException(int? schema)
+    : Exception($"The manifest's schema is {schema?.ToString() ?? "missing"}; this build reads {Manifest.Schema}.");
+
 public sealed class Manifest
 {
     public const int Schema = 1;
