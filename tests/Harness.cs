@@ -148,7 +148,13 @@ static class Harness
     {
         var app = new TrayApp(false, show ?? new EventWaitHandle(false, EventResetMode.AutoReset));
         try { body(app, Field<Engine>(app, "engine")); }
-        finally { app.ExitThread(); }
+        finally
+        {
+            app.ExitThread();
+            // What its start left running finishes now, not in the next test.
+            var end = DateTime.Now.AddSeconds(0.5);
+            Pump(() => DateTime.Now > end);
+        }
     });
 
     /// <summary>Runs the UI thread's messages until the condition holds.</summary>
@@ -161,6 +167,13 @@ static class Harness
             Application.DoEvents();
             Thread.Sleep(10);
         }
+    }
+
+    /// <summary>Runs the UI thread's messages until the task is done, and rethrows what it threw.</summary>
+    public static void Wait(Task task)
+    {
+        Pump(() => task.IsCompleted);
+        task.GetAwaiter().GetResult();
     }
 
     public static T Field<T>(object o, string name) =>

@@ -200,17 +200,17 @@ public class JobTests
             var balloons = 0;
             engine.UpdateFound += () => balloons++;
             Harness.Pump(() => engine.Update != null);
-            Assert.Equal(new Version(1, 1, 0), engine.Update!.Value.Version);
+            Assert.Equal((new Version(1, 1, 0), 1), (engine.Update!.Value.Version, balloons));
             Harness.Call(typeof(TrayApp), app, "BuildMenu");
             Assert.Contains(Harness.Field<ContextMenuStrip>(app, "menu").Items.Cast<ToolStripItem>(), i => i.Text == "Download version 1.1.0…");
             engine.DismissUpdate();
             engine.State.LastUpdateCheck = DateTime.Now.AddDays(-1);
-            engine.Tick().Wait(0);
-            Harness.Pump(() => engine.State.LastUpdateCheck > DateTime.Now.AddHours(-1));
+            Harness.Wait(engine.Tick());
+            Assert.Equal(1, balloons);
             Harness.Serve("wallchanger/wallchanger.json", """{ "version": "1.2", "url": "/wallchanger/download.html" }""");
             engine.State.LastUpdateCheck = DateTime.Now.AddDays(-1);
-            engine.Tick().Wait(0);
-            Harness.Pump(() => balloons == 1);
+            Harness.Wait(engine.Tick());
+            Assert.Equal(2, balloons);
         });
     }
 
@@ -251,7 +251,7 @@ public class JobTests
         {
             var before = Harness.Desktop();
             Harness.Serve("assets/manifest.json", "");
-            engine.ChangeNow().Wait(0);
+            Harness.Wait(engine.ChangeNow());
             var tray = Harness.Field<NotifyIcon>(app, "tray");
             Harness.Pump(() => tray.Text == "CyteTec · Can't reach the Gallery. The desktop stays as it is.");
             Assert.Equal(before, Harness.Desktop());
