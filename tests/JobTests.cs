@@ -158,26 +158,27 @@ public class JobTests
     }
 
     [Fact]
-    public void Settings_window_saves_applies_and_refits_what_was_chosen_and_cancel_discards()
+    public async Task Settings_window_saves_applies_and_refits_what_was_chosen_and_cancel_discards()
     {
-        Harness.Reset();
-        var engine = new Engine();
+        var engine = await Harness.Running(settings: new Settings { Tags = ["sea"] });
         Harness.OnUi(() =>
         {
             var form = new SettingsForm(engine);
             form.Show();
             Harness.Field<TextBox>(form, "hours").Text = "9";
             ((Button)form.CancelButton).PerformClick();
-            Assert.False(Store.HasSettings);
+            Assert.Equal(3, Store.LoadSettings().EveryHours);
             form = new SettingsForm(engine);
             form.Show();
             Harness.Field<TextBox>(form, "hours").Text = "9";
             Harness.Field<RadioButton>(form, "latest").Checked = true;
+            Harness.Field<CheckedListBox>(form, "tags").SetItemChecked(4, false);
+            Harness.Field<CheckedListBox>(form, "tags").SetItemChecked(5, true);
             ((Button)form.AcceptButton).PerformClick();
-            Harness.Pump(() => engine.State.Current.Count == 1);
+            Harness.Pump(() => Harness.Keys(engine)[0] == "forest-noon");
         });
-        Assert.Equal((Mode.Latest, 9), (Store.LoadSettings().Mode, Store.LoadSettings().EveryHours));
-        Assert.Equal(["lake-evening"], Harness.Keys(engine));
+        var saved = Store.LoadSettings();
+        Assert.Equal((Mode.Latest, 9, "trees"), (saved.Mode, saved.EveryHours, saved.Tags.Single()));
     }
 
     [Fact]
@@ -217,16 +218,21 @@ public class JobTests
     [Fact]
     public async Task Only_new_or_rotated_monitors_change_and_unplugged_ones_are_forgotten_with_their_files()
     {
-        var engine = await Harness.Running("1920x1080,1080x1920,1920x1080");
+        await Harness.Running("1920x1080,1080x1920,1920x1080");
         var before = Harness.Desktop();
-        Harness.Monitors("1920x1080,1920x1080,0x0,1280x1024");
-        await engine.DisplaysChanged();
-        var after = Harness.Desktop();
-        Assert.Equal(before[0], after[0]);
-        Assert.False(engine.Manifest!.ByKey[engine.State.Current["DISPLAY2"].Key].Portrait);
-        Assert.DoesNotContain("DISPLAY3", engine.State.Current.Keys);
-        Assert.False(File.Exists(before[2]));
-        Assert.Equal(3, after.Distinct().Count());
+        Harness.Tray((app, engine) =>
+        {
+            Harness.Pump(() => engine.Update != null);
+            Harness.Monitors("1920x1080,1920x1080,0x0,1280x1024");
+            Harness.Call(typeof(TrayApp), app, "OnDisplays", null, EventArgs.Empty);
+            Harness.Pump(() => engine.State.Current.ContainsKey("DISPLAY4"));
+            var after = Harness.Desktop();
+            Assert.Equal(before[0], after[0]);
+            Assert.False(engine.Manifest!.ByKey[engine.State.Current["DISPLAY2"].Key].Portrait);
+            Assert.DoesNotContain("DISPLAY3", engine.State.Current.Keys);
+            Assert.False(File.Exists(before[2]));
+            Assert.Equal(3, after.Distinct().Count());
+        });
     }
 
     [Fact]
@@ -236,7 +242,7 @@ public class JobTests
         var before = Harness.Desktop();
         Harness.Tray((app, engine) =>
         {
-            Harness.Pump(() => engine.State.LastUpdateCheck != null);
+            Harness.Pump(() => engine.Update != null);
             engine.State.LastChange = DateTime.Now.AddDays(-1);
             Harness.Call(typeof(TrayApp), app, "OnPower", null, new PowerModeChangedEventArgs(PowerModes.Resume));
             Harness.Pump(() => !Harness.Desktop().SequenceEqual(before));

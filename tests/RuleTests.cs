@@ -115,14 +115,10 @@ public class RuleTests
     public void Random_never_puts_one_image_on_two_monitors_and_leaves_a_monitor_out_when_none_is_free()
     {
         List<Wallpaper> all = [W("a"), W("b")];
-        var bags = new Bags();
         for (var i = 0; i < 5; i++)
-        {
-            var picks = Picker.Random([One, Two], [One, Two], new Dictionary<string, string?>(), all, [], bags, new Random(i));
-            Assert.NotEqual(picks["1"].Key, picks["2"].Key);
-        }
+            Assert.Equal("b", Picker.Random([Two], [One, Two], new Dictionary<string, string?> { ["1"] = "a" }, all, [], new Bags(), new Random(i))["2"].Key);
         var shown = new Dictionary<string, string?> { ["1"] = "a", ["2"] = "b" };
-        Assert.Empty(Picker.Random([One], [One, Two], shown, all, [], bags, new Random()));
+        Assert.Empty(Picker.Random([One], [One, Two], shown, all, [], new Bags(), new Random()));
     }
 
     [Fact]
