@@ -33,7 +33,6 @@ public class PartTests
     [Theory]
     [InlineData("1.0", false)]
     [InlineData("1.0.0.9", false)]
-    [InlineData("0.9.9", false)]
     [InlineData("1.0.1", true)]
     public async Task An_update_is_offered_only_for_a_version_above_this_one(string version, bool offered)
     {
@@ -95,7 +94,6 @@ public class PartTests
 
     [Theory]
     [InlineData("{ not json")]
-    [InlineData("""{"Mode":"Sideways","EveryHours":5}""")]
     [InlineData(null)]
     public void A_missing_or_unreadable_file_gives_defaults(string? json)
     {

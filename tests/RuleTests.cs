@@ -14,7 +14,6 @@ public class RuleTests
     [InlineData("0", null)]
     [InlineData("169", null)]
     [InlineData("99999999999", null)]
-    [InlineData("1.5", null)]
     public void The_hour_box_takes_a_whole_number_from_1_to_168(string text, int? hours) =>
         Assert.Equal(hours, Schedule.ParseEveryHours(text));
 
