@@ -208,10 +208,10 @@ internal sealed class TrayApp : ApplicationContext
         if (engine.Problem is null && !s.Paused && s.MatchTimeOfDay)
             mode += $" · {TimesOfDay.Name(TimesOfDay.Of(DateTime.Now))}";
 
-        // For example "CyteTec · Random · next 14:30 · afternoon", cut to 127 characters if
+        // For example "CyteTec · Random · next 14:30 · afternoon", cut to 63 characters if
         // longer.
         var text = $"CyteTec · {mode}";
-        tray.Text = text.Length > 127 ? text[..127] : text;   // NotifyIcon text limit
+        tray.Text = text.Length > 63 ? text[..63] : text;   // NotifyIcon text limit
     }
 
     protected override void ExitThreadCore()

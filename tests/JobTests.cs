@@ -255,10 +255,13 @@ public class JobTests
         Harness.Reset(settings: new Settings());
         Harness.Tray((app, engine) =>
         {
+            var tray = Harness.Field<NotifyIcon>(app, "tray");
             var before = Harness.Desktop();
+            Harness.Serve("assets/manifest.json", Harness.Served("assets/manifest.json").Replace("\"schema\": 1", "\"schema\": 2"));
+            Harness.Wait(engine.ChangeNow());
+            Assert.StartsWith("CyteTec · This Wall Changer is too old", tray.Text);
             Harness.Serve("assets/manifest.json", "");
             Harness.Wait(engine.ChangeNow());
-            var tray = Harness.Field<NotifyIcon>(app, "tray");
             Harness.Pump(() => tray.Text == "CyteTec · Can't reach the Gallery. The desktop stays as it is.");
             Assert.Equal(before, Harness.Desktop());
         });
