@@ -235,6 +235,8 @@ namespace CyteTec.WallChanger
             {
                 State.LastChange = DateTime.Now;
                 Store.Save(State);
+                // Apply raised Changed before the stamp, so the tooltip is redrawn from it.
+                Changed?.Invoke();
             }
         }
 

@@ -256,6 +256,11 @@ public class JobTests
         Harness.Tray((app, engine) =>
         {
             var tray = Harness.Field<NotifyIcon>(app, "tray");
+            Harness.Pump(() => engine.Update != null);
+            engine.State.LastChange = DateTime.Now.AddHours(-1);
+            Harness.Wait(engine.ChangeNow());
+            var next = engine.State.LastChange!.Value.AddHours(engine.Settings.EveryHours);
+            Assert.Equal($"CyteTec · Random · next {next.ToString(next.Date == DateTime.Today ? "HH:mm" : "ddd HH:mm")}", tray.Text);
             var before = Harness.Desktop();
             Harness.Serve("assets/manifest.json", Harness.Served("assets/manifest.json").Replace("\"schema\": 1", "\"schema\": 2"));
             Harness.Wait(engine.ChangeNow());
