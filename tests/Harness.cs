@@ -28,7 +28,8 @@ static class Harness
         server.BeginErrorReadLine();
         var port = Regex.Match(server.StandardOutput.ReadLine()!, @"port (\d+)").Groups[1].Value;
         Environment.SetEnvironmentVariable("CYTETEC_GALLERY", "http://127.0.0.1:" + port);
-        AppDomain.CurrentDomain.ProcessExit += (_, _) => { server.Kill(); Directory.Delete(Site, true); };
+        // The tests run in an app domain of their own, which is unloaded when their run ends.
+        AppDomain.CurrentDomain.DomainUnload += (_, _) => { server.Kill(); Directory.Delete(Site, true); };
     }
 
     static string FindStand()
