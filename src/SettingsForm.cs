@@ -285,6 +285,8 @@ sealed class SettingsForm : Form
         (s.Schedule == ScheduleKind.DailyAt ? daily : s.Schedule == ScheduleKind.LoginOnly ? loginOnly : every).Checked = true;
         // EveryHours is shown as stored; the hours field itself accepts at most three characters.
         hours.Text = s.EveryHours.ToString();
+        // The unit's handler is wired after Fill too, so a stored 1 reads "hour" from the start.
+        hoursUnit.Text = s.EveryHours == 1 ? "hour" : "hours";
         foreach (var t in s.DailyTimes) AddTime(t);
         timeOfDay.Checked = s.MatchTimeOfDay;
         onLogin.Checked = s.OnLogin;
