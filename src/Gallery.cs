@@ -98,7 +98,7 @@ namespace CyteTec.WallChanger
             var url = new Uri(Site, doc.RootElement.GetProperty("url").GetString()!);
             // Compares with the build number filled in and the revision ignored. For example, 1.2
             // and 1.2.0 both become 1.2.0 and count as equal, while 1.3 is newer.
-            return Normalise(version) > Normalise(AppVersion) ? (version, url) : null;
+            return version > Normalise(AppVersion) ? (version, url) : null;
         }
 
         /// <summary>Gives every version a build number, so ones written without it compare alike.</summary>
