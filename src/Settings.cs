@@ -59,9 +59,8 @@ public sealed class Settings
     public Settings Normalised()
     {
         var s = Copy();
-        // These bounds match Schedule.MinEveryHours and MaxEveryHours; outside them the default of
-        // 3 returns.
-        if (s.EveryHours is < 1 or > 168) s.EveryHours = 3;
+        // Outside Schedule's bounds the default of 3 returns.
+        if (s.EveryHours is < CyteTec.WallChanger.Schedule.MinEveryHours or > CyteTec.WallChanger.Schedule.MaxEveryHours) s.EveryHours = 3;
         if (!Enum.IsDefined(s.Schedule)) s.Schedule = ScheduleKind.Every;
         // A set DailyAt replaces the whole list and is then cleared, so it stays null and is not
         // written again.
