@@ -21,8 +21,8 @@ public static partial class Picker
     {
         var pool = all.Where(w => w.Portrait == portrait && Qualifies(w, tags)).ToList();
         if (timeOfDay is not { } time) return pool;
-        var sooner = pool.Where(w => TimesOfDay.Of(w) == time).ToList();
-        return sooner.Count > 0 ? sooner : pool;
+        var matching = pool.Where(w => TimesOfDay.Of(w) == time).ToList();
+        return matching.Count > 0 ? matching : pool;
     }
 
     // Latest mode: the newest wallpapers of the right shape, one per
@@ -40,8 +40,8 @@ public static partial class Picker
             var pool = Pool(all, portrait, tags, timeOfDay)
                 .OrderByDescending(w => w.SortKey, StringComparer.Ordinal)
                 .ToList();
-            var ids = displays.Where(d => d.Portrait == portrait).OrderBy(d => d.Number).ToList();
-            for (var i = 0; i < ids.Count && i < pool.Count; i++) result[ids[i].Id] = pool[i];
+            var monitors = displays.Where(d => d.Portrait == portrait).OrderBy(d => d.Number).ToList();
+            for (var i = 0; i < monitors.Count && i < pool.Count; i++) result[monitors[i].Id] = pool[i];
         }
         return result;
     }
