@@ -7,7 +7,6 @@
  * engine records for them, and the tooltip refreshes on the engine's Changed event.
  */
 using System.Threading;
-using SysThread = System.Threading.Thread;
 using Microsoft.Win32;
 
 namespace CyteTec.WallChanger;
@@ -67,7 +66,7 @@ internal sealed class TrayApp : ApplicationContext
         SystemEvents.DisplaySettingsChanged += OnDisplays;
 
         // As a background thread it does not keep the process alive once the message loop ends.
-        new SysThread(WaitForShow) { IsBackground = true, Name = "show-signal" }.Start();
+        new Thread(WaitForShow) { IsBackground = true, Name = "show-signal" }.Start();
 
         UpdateTooltip();
         tick.Start();
