@@ -91,7 +91,7 @@ namespace CyteTec.WallChanger
         }
 
         /// <summary>The newer Wall Changer the Gallery offers, if there is one.</summary>
-        public async Task<(Version version, Uri url)?> FetchUpdate()
+        public async Task<(Version Version, Uri Url)?> FetchUpdate()
         {
             using var doc = JsonDocument.Parse(await http.GetStringAsync(Absolute("/wallchanger/wallchanger.json")));
             var version = Normalise(Version.Parse(doc.RootElement.GetProperty("version").GetString()!));
