@@ -1,7 +1,7 @@
 /*
  * Decides what each monitor shows and when, then carries it out. Tick is called over and over: it
  * checks for a newer release once a day, refits when the part of the day has moved, and then
- * either changes at random on the set interval or asks for the newest picture every 15 minutes.
+ * either changes at random on the set interval or asks for the newest picture every hour.
  * Every change goes through Apply, which fetches the manifest, lets a chooser map monitor ids to
  * wallpapers, and downloads, sets and records each one in State. State and Settings are saved
  * through Store, and Changed tells listeners to redraw.
@@ -110,7 +110,7 @@ namespace CyteTec.WallChanger
                     }
                     break;
                 case Mode.Latest:
-                    // Asks at most once every 15 minutes. A failed check leaves LastLatestCheck as
+                    // Asks at most once an hour. A failed check leaves LastLatestCheck as
                     // it was, so the next Tick tries again.
                     if (State.LastLatestCheck is { } last && now - last < Schedule.LatestCheck) break;
                     await CheckLatest();

@@ -60,7 +60,7 @@ public static class Schedule
     // How often Latest mode looks again for newer images.
     public static readonly TimeSpan LatestCheck = TimeSpan.FromHours(1);
 
-    // How often a background check looks for new wallpapers.
+    // How often the Gallery is asked for a newer version of the app.
     public static readonly TimeSpan UpdateCheck = TimeSpan.FromDays(1);
 
     // A new time's first neighbour inside MinGap (across midnight too), null

@@ -61,8 +61,8 @@ public static class Store
         Converters = { new JsonStringEnumConverter() }
     };
 
-    // First-run detection is this file's existence, not Defaults.Images: an empty
-    // Images list from a user who picked no categories must not read as "first run".
+    // First-run detection is this file's existence, not the Tags: an empty
+    // Tags list from a user who ticked none must not read as "first run".
     public static bool HasSettings => File.Exists(SettingsFile);
 
     public static Settings LoadSettings() => (Load<Settings>(SettingsFile) ?? new Settings()).Normalised();
