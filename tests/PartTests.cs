@@ -102,7 +102,8 @@ public class PartTests
         Directory.CreateDirectory(Store.LocalDir);
         if (json != null) File.WriteAllText(Path.Combine(Store.SettingsDir, "settings.json"), json);
         if (json != null) File.WriteAllText(Path.Combine(Store.LocalDir, "state.json"), json);
-        Assert.Equal((Mode.Random, 3, 4), (Store.LoadSettings().Mode, Store.LoadSettings().EveryHours, Store.LoadSettings().DailyTimes.Count));
+        var settings = Store.LoadSettings();
+        Assert.Equal((Mode.Random, 3, 4), (settings.Mode, settings.EveryHours, settings.DailyTimes.Count));
         Assert.Null(Store.LoadState().LastChange);
     }
 
